@@ -1,0 +1,201 @@
+using System;
+using System.Drawing;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using System.Text;
+using System.Windows.Forms;
+
+namespace RenviTo
+{
+    /// <summary>機械の試験（--selftest）。args[1] の下に試験用のフォルダを作り、画面の絵も残す。</summary>
+    internal static class SelfTest
+    {
+        private static App New(string path)
+        {
+            // The window is placed off screen and kept out of the taskbar. Quiet is set so the
+            // test can run without user interaction.
+            var a = new App(path)
+            {
+                StartPosition = FormStartPosition.Manual,
+                Location = new Point(-5000, -5000),	// 画面のそと
+                ShowInTaskbar = false,
+                Quiet = true
+            };
+            a.Show(); Application.DoEvents();
+            return a;
+        }
+
+        private static void Type(App a, string s)
+        {
+            a.box.SelectedText = s; Application.DoEvents();
+            // Undo followed by Redo leaves the text as typed while passing it through the undo
+            // history.
+            a.Undo(); a.Redo();
+        }
+
+        public static int Run(string[] args)
+        {
+            var sw = System.Diagnostics.Stopwatch.StartNew();
+            int ng = 0;
+            Action<bool, string> check = (cond, what) => { Console.WriteLine((cond ? "OK " : "NG ") + what); if (!cond) ng++; };
+
+            string tmp = Path.Combine(args[1], "renvito_test");
+            // The test folder is recreated from scratch, so earlier runs cannot leave files or
+            // drafts behind.
+            if (Directory.Exists(tmp)) Directory.Delete(tmp, true);
+            Directory.CreateDirectory(tmp);
+            // Drafts are redirected into the test folder so the test does not touch the user's own
+            // drafts.
+            App.Home = Path.Combine(tmp, "home");			// 下書きは試験用のフォルダに
+
+            // 試験のファイル：SJIS・CRLF と UTF-8・LF
+            string f1 = Path.Combine(tmp, "見積_sjis.txt");
+            File.WriteAllBytes(f1, Encoding.GetEncoding(932).GetBytes("株式会社ネコ 御中\r\n合計 1,200円\r\n"));
+            string f2 = Path.Combine(tmp, "readme_lf.md");
+            File.WriteAllBytes(f2, Encoding.UTF8.GetBytes("# タイトル\nline2\n"));
+
+            // --- Shift_JIS のファイルを開いて直して保存
+            var a = New(f1);
+            Console.WriteLine("開くまで " + sw.ElapsedMilliseconds + " ms");
+            check(a.kind.Name == "Shift_JIS" && a.nl == "CRLF" && a.box.Text.StartsWith("株式会社ネコ"),
+                  "Shift_JIS を見分けて開く（" + a.encB.Text + "・" + a.nlB.Text + "）");
+            // The caret is moved to the end so the inserted text is appended after the final CRLF.
+            a.box.SelectionStart = a.box.TextLength;
+            a.box.SelectedText = "担当: 山田";
+            check(a.Dirty && a.Text.StartsWith("●"), "直すと題に ●");
+            check(a.Save(false) && !a.Dirty, "保存");
+            check(Encoding.GetEncoding(932).GetString(File.ReadAllBytes(f1)) == "株式会社ネコ 御中\r\n合計 1,200円\r\n担当: 山田",
+                  "Shift_JIS・CRLF のまま保存");
+            // SJIS で書けない文字を足すと UTF-8 で保存
+            a.box.SelectedText = "😺"; a.Save(false);
+            check(a.kind.Name == "UTF-8" && File.ReadAllText(f1, Encoding.UTF8).EndsWith("山田😺"),
+                  "Shift_JIS で書けない絵文字は UTF-8 に変えて保存");
+            a.Close();
+
+            // --- LF のファイルは LF のまま（画面の中は CRLF）
+            var b = New(f2);
+            check(b.nl == "LF" && b.kind.Name == "UTF-8" && b.box.Text.Contains("\r\n"),
+                  "LF のファイルは LF と出す（画面の中は CRLF）");
+            b.box.SelectionStart = b.box.TextLength;
+            b.box.SelectedText = "line3"; b.Save(false);
+            check(Encoding.UTF8.GetString(File.ReadAllBytes(f2)) == "# タイトル\nline2\nline3",
+                  "LF のまま保存");
+
+            // --- 元に戻す・やり直す
+            b.box.SelectionStart = b.box.TextLength;
+            foreach (var s in new[] { "A", "B", "C" })
+            {
+                b.box.SelectedText = s;
+                // Snap is called through reflection after each insertion so that each letter
+                // becomes its own undo step.
+                typeof(App).GetMethod("Snap", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(b, null);
+            }
+            b.Undo(); b.Undo();
+            check(b.box.Text.EndsWith("line3A"), "2段 元に戻す");
+            b.Redo();
+            check(b.box.Text.EndsWith("line3AB"), "やり直す");
+
+            // --- 置きかえる
+            b.findBox.Text = "line"; b.repBox.Text = "行";
+            // "line" appears twice, in line2 and in line3AB, so exactly two replacements are
+            // expected.
+            check(b.ReplaceAll() == 2 && b.box.Text.Contains("行2") && !b.box.Text.Contains("line"),
+                  "全部置きかえ（2か所）");
+            b.Undo();
+            check(b.box.Text.Contains("line2"), "置きかえも元に戻せる");
+
+            // --- 正規表現でさがす
+            b.reChk.Checked = true;
+            b.findBox.Text = "line\\d"; b.box.SelectionStart = 0;
+            check(b.FindNext(true) && b.box.SelectedText == "line2", "正規表現でさがす");
+
+            // --- 下書きに残す
+            b.box.SelectedText = "保存していない";
+            b.SaveDraft(false);
+            var drafts = Directory.GetFiles(Path.Combine(App.Home, "drafts"), "*.txt");
+            check(drafts.Length == 1, "直した所は下書きに残る");
+
+            // 保存も下書き消しもせずに落ちる
+            b.Dispose();
+            check(Directory.GetFiles(Path.Combine(App.Home, "drafts"), "*.txt").Length == 1,
+                  "落ちた時（保存も下書き消しもせず閉じた）は下書きが残る");
+
+            // 次に開くと下書きのお知らせが出て、そこから戻せる
+            var c = New(null);
+            Application.DoEvents();
+            check(c.draftBar.Visible, "次に開くと「保存していないメモ」の帯");
+            // Drafts are restored through the private OpenDrafts, the same step the draft bar
+            // triggers.
+            typeof(App).GetMethod("OpenDrafts", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(c, null);
+            check(c.box.Text.Contains("保存していない") && c.FilePath == f2 && c.Dirty,
+                  "下書きから戻す（元のファイルにつながる）");
+            c.Save(false);
+            check(Directory.GetFiles(Path.Combine(App.Home, "drafts"), "*.txt").Length == 0,
+                  "保存したら下書きは片付く");
+            c.Close();
+
+            // --- ほかで書きかわったファイル
+            var d = New(f2);
+            File.WriteAllText(f2, "外で書いた");
+            // The write time is pushed 5 seconds ahead so the external change is seen as newer
+            // even with coarse timestamps.
+            File.SetLastWriteTimeUtc(f2, DateTime.UtcNow.AddSeconds(5));                            // 時間を先に進めて、確かに新しくする
+            typeof(App).GetMethod("CheckOutside", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(d, null);
+            check(d.box.Text == "外で書いた", "ほかで書きかわったら読み直す");
+            d.Close();
+
+            // --- exe は開かない
+            string exe = Path.Combine(tmp, "x.exe");
+            // The first two bytes of this file are the executable header, and Open must refuse the
+            // file.
+            File.WriteAllBytes(exe, new byte[] { 0x4D, 0x5A, 0, 0, 1, 2 });
+            var e = New(null);
+            check(!e.Open(exe, null) && e.FilePath == null, "exe は開かない");
+            e.Close();
+
+            // --- 大きいログ
+            string big = Path.Combine(tmp, "big.log");
+            // 200000 lines of log text give a file of several megabytes. The test expects it to
+            // open editable within 5 seconds.
+            File.WriteAllText(big, string.Concat(Enumerable.Repeat("2026-10-26 19:00:00 INFO ネコが通りました id=12345\r\n", 200000)));
+            var sw2 = System.Diagnostics.Stopwatch.StartNew();
+            var f = New(big);
+            Console.WriteLine("  " + (new FileInfo(big).Length >> 20) + " MB を開くまで " + sw2.ElapsedMilliseconds
+                    + " ms・メモリ " + (System.Diagnostics.Process.GetCurrentProcess().WorkingSet64 >> 20) + " MB");
+            check(f.box.TextLength > 5000000 && !f.box.ReadOnly && sw2.ElapsedMilliseconds < 5000,
+                  "大きいログ（" + (new FileInfo(big).Length >> 20) + " MB）も開けて直せる");
+            f.Close();
+
+            // 3 倍にすると読むだけ
+            File.AppendAllText(big, File.ReadAllText(big) + File.ReadAllText(big));
+            var h = New(big);
+            check(h.box.ReadOnly && h.posL.Text.Contains("読むだけ"),
+                  "30 MB を超えたら読むだけ（" + (new FileInfo(big).Length >> 20) + " MB）");
+            h.Close();
+
+            // --- 画面の絵
+            string doc = Path.Combine(tmp, "お見積り.txt");
+            File.WriteAllBytes(doc, Encoding.GetEncoding(932).GetBytes(
+                        "株式会社ネコ 御中\r\n\r\nお見積り（2026年10月26日）\r\n\r\n・爪とぎ\u3000\u3000\u3000\u30003 個\u3000\u30001,200円\r\n・キャットタワー\u30001 台\u3000\u30008,800円\r\n\r\n合計\u300010,000円（税込）\r\n\r\nどうぞよろしくお願いいたします。\r\n"));
+            // By this point every draft should be gone. Any file name left over is listed in the
+            // failure message.
+            var left = Directory.GetFiles(Path.Combine(App.Home, "drafts"), "*.txt");
+            check(left.Length == 0,
+                  "余計な下書きがない（" + string.Join(",", left.Select(Path.GetFileName)) + "）");
+            var g = New(doc);
+            g.findBox.Text = "円";
+            typeof(App).GetMethod("ShowFind", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(g, new object[] { false });
+            g.box.Focus(); g.box.Select(g.box.Text.IndexOf("1,200円"), 6);
+            g.Status(); Application.DoEvents();
+            using (var bmp = new Bitmap(g.Width, g.Height)) { g.DrawToBitmap(bmp, new Rectangle(0, 0, g.Width, g.Height)); bmp.Save(Path.Combine(args[1], "text_edit.png")); }
+            // Dirty is cleared so that closing does not stop to ask about unsaved changes.
+            g.Dirty = false; g.Close();
+
+            // Cleanup failures are ignored so they cannot change the test result.
+            try { Directory.Delete(tmp, true); } catch (Exception) { }
+            Console.WriteLine(ng == 0 ? "ALL OK" : "NG " + ng);
+            return ng;
+        }
+    }
+}
