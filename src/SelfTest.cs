@@ -34,6 +34,12 @@ namespace RenviTo
             a.Undo(); a.Redo();
         }
 
+        /// <summary>ステータスバーのメニューの項目を押す。</summary>
+        private static void Pick(ToolStripDropDownButton b, string text)
+        {
+            b.DropDownItems.Cast<ToolStripItem>().First(i => i.Text == text).PerformClick();
+        }
+
         public static int Run(string[] args)
         {
             var sw = System.Diagnostics.Stopwatch.StartNew();
@@ -153,6 +159,93 @@ namespace RenviTo
             var e = New(null);
             check(!e.Open(exe, null) && e.FilePath == null, "exe は開かない");
             e.Close();
+
+            // --- 文字化けしたら開き直す
+            string euc = Path.Combine(tmp, "euc.txt");
+            byte[] eucBytes = Encoding.GetEncoding(51932).GetBytes("ねこのメモ帳です。今日は晴れ。");
+            File.WriteAllBytes(euc, eucBytes);
+            var r = New(euc);
+            Pick(r.encB, "文字化けしたら: Shift_JIS で開き直す");
+            check(r.box.Text == Encoding.GetEncoding(932).GetString(eucBytes) && r.encB.Text == "Shift_JIS",
+                  "EUC-JP のファイルを Shift_JIS で開き直す");
+            r.Close();
+
+            // --- 保存する文字コードと改行を選ぶ
+            string u16 = Path.Combine(tmp, "u16.txt");
+            File.WriteAllText(u16, "あ\r\nい");
+            var u = New(u16);
+            Pick(u.encB, "UTF-16 LE で保存する");
+            Pick(u.nlB, "LF（Mac・Linux・Web）");
+            u.Save(false);
+            check(File.ReadAllBytes(u16).SequenceEqual(new byte[] { 0xFF, 0xFE }.Concat(Encoding.Unicode.GetBytes("あ\nい"))),
+                  "UTF-16 LE・LF を選んで保存");
+            u.Close();
+
+            // --- 前をさがす・1つ置きかえ・正規表現の書きまちがい
+            var q = New(null);
+            q.box.Text = "cat1 (dog) cat2";
+            q.reChk.Checked = true; q.findBox.Text = @"cat(\d)"; q.repBox.Text = "C$1";
+            q.box.Select(0, 0);
+            // Nothing starts before the caret, so the previous match wraps to the last one.
+            bool wrapped = q.FindNext(false) && q.box.SelectionStart == 11;
+            var replaceOne = typeof(App).GetMethod("ReplaceOne", BindingFlags.NonPublic | BindingFlags.Instance);
+            // "cat1 (" holds a match but is not one, so it stays; "cat1" alone is replaced.
+            q.box.Select(0, 6); replaceOne.Invoke(q, null);
+            bool kept = q.box.Text == "cat1 (dog) cat2";
+            q.box.Select(0, 4); replaceOne.Invoke(q, null);
+            check(wrapped && kept && q.box.Text == "C1 (dog) cat2",
+                  "前をさがすは最後に回る・1つ置きかえは選んだ所が丸ごと当たる時だけ $1 を広げて置きかえる");
+            q.findBox.Text = "(";
+            var msg = (Label)typeof(App).GetField("findMsg", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(q);
+            check(msg.Text.StartsWith("⚠") && !q.FindNext(true), "正規表現の書きまちがいは ⚠ と出して、さがさない");
+            q.Close();
+
+            // --- 行へ移動（行のはじまりと、行・桁）
+            check(Logic.LineStart("ab\r\ncd", 9) == 6 && Logic.Pos("ab\r\ncd", 3)[1] == 3,
+                  "最後より後ろの行は終わりへ・CRLF の CR は桁に数えない");
+
+            // --- 文字コードを見分ける
+            Func<byte[], string> kindOf = x => Logic.Detect(x).Name;
+            check(kindOf(new byte[] { 0xEF, 0xBB, 0xBF, 0x61 }) == "UTF-8 (BOM付き)"
+                  && kindOf(new byte[] { 0xFF, 0xFE, 0x6D, 0x30, 0x53, 0x30 }) == "UTF-16 LE"
+                  && kindOf(new byte[] { 0xFE, 0xFF, 0x30, 0x6D, 0x30, 0x53 }) == "UTF-16 BE"
+                  && kindOf(Encoding.Unicode.GetBytes("hello, world")) == "UTF-16 LE"
+                  && kindOf(Encoding.BigEndianUnicode.GetBytes("hello, world")) == "UTF-16 BE"
+                  && kindOf(eucBytes) == "EUC-JP"
+                  && kindOf(Encoding.ASCII.GetBytes("plain text")) == "UTF-8",
+                  "BOM・BOM なしの UTF-16・EUC-JP・ASCII を見分ける");
+
+            // --- 改行が混ざったファイル
+            string mixed = Path.Combine(tmp, "mixed.txt");
+            File.WriteAllText(mixed, "a\r\nb\nc\r\n");
+            var m = New(mixed);
+            bool told = m.posL.Text.Contains("混ざっています");
+            m.Save(false);
+            check(told && File.ReadAllText(mixed) == "a\r\nb\r\nc\r\n", "改行が混ざっていると知らせ、保存でそろえる");
+            m.Close();
+
+            // --- 設定（settings.txt）は次に開いた時に効く
+            string conf = Path.Combine(App.Home, "settings.txt");
+            Directory.CreateDirectory(App.Home);
+            // The line without '=' comes first: were it not skipped, no later line would apply.
+            File.WriteAllText(conf, "no equals sign\nwrap=1\nsize=60\ndark=1\n");
+            var st = New(null);
+            check(st.box.WordWrap && st.box.Font.Size == 48f && st.box.BackColor == Color.FromArgb(32, 30, 28),
+                  "設定の折り返し・大きさ（48 まで）・暗い画面が効く");
+            st.Close();
+            File.Delete(conf);
+
+            // --- --draft で下書きを開く
+            string dr = Path.Combine(tmp, "draft.txt"), bad = Path.Combine(tmp, "bad_draft.txt");
+            File.WriteAllText(dr, Logic.DraftPack(f2, Kind.Of("EUC-JP"), "LF", "下書き\r\nです"));
+            File.WriteAllText(bad, "two\tfields\nbody");
+            var dd = New(null);
+            dd.OpenDraftFile(dr);
+            bool restored = dd.FilePath == f2 && dd.kind.Name == "EUC-JP" && dd.nl == "LF" && dd.box.Text == "下書き\r\nです" && dd.Dirty;
+            dd.OpenDraftFile(bad);
+            check(restored && dd.FilePath == f2 && dd.box.Text == "下書き\r\nです",
+                  "--draft の下書きを戻す・形のちがう下書きでは何も変えない");
+            dd.Close();
 
             // --- 大きいログ
             string big = Path.Combine(tmp, "big.log");
