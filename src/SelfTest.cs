@@ -34,8 +34,8 @@ namespace RenviTo
             a.Undo(); a.Redo();
         }
 
-        /// <summary>ステータスバーのメニューの項目を押す。</summary>
-        private static void Pick(ToolStripDropDownButton b, string text)
+        /// <summary>メニューの項目を押す。</summary>
+        private static void Pick(ToolStripDropDownItem b, string text)
         {
             b.DropDownItems.Cast<ToolStripItem>().First(i => i.Text == text).PerformClick();
         }
@@ -246,6 +246,44 @@ namespace RenviTo
             check(restored && dd.FilePath == f2 && dd.box.Text == "下書き\r\nです",
                   "--draft の下書きを戻す・形のちがう下書きでは何も変えない");
             dd.Close();
+
+            // --- 開く：空の窓は使い回す・100 MB を超えたら開かない
+            string huge = Path.Combine(tmp, "huge.log");
+            // A sparse file: its length is over 100 MB without writing the bytes.
+            using (var fs = File.Create(huge)) fs.SetLength(101L * 1048576);
+            var o = New(null);
+            bool refused = !o.Open(huge) && o.posL.Text.Contains("100 MB");
+            o.OpenOrNew(f2);
+            check(refused && o.FilePath == f2, "空の窓で開く・100 MB を超えるファイルは開かない");
+            File.Delete(huge);
+
+            // --- 保存：1行目から名前を出す・書けない時は知らせる
+            o.box.Text = "\r\n  a/b:c*?\r\n2行目";
+            string name = (string)typeof(App).GetMethod("FirstLineName", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(o, null);
+            o.FilePath = Path.Combine(tmp, "no_such_dir", "x.txt");
+            check(name == "abc.txt" && !o.Save(false) && o.posL.Text.StartsWith("保存できませんでした"),
+                  "名前は1行目から（使えない字は除く）・保存できない時は知らせる");
+            o.Close();
+
+            // --- 編集・表示のメニューとステータスバー
+            var v = New(null);
+            var edit = (ToolStripDropDownItem)v.MainMenuStrip.Items[1];
+            var view = (ToolStripDropDownItem)v.MainMenuStrip.Items[2];
+            string before = DateTime.Now.ToString("yyyy/MM/dd HH:mm");
+            Pick(edit, "日時を入れる");
+            bool dated = v.box.Text == before || v.box.Text == DateTime.Now.ToString("yyyy/MM/dd HH:mm");
+            Pick(edit, "すべて選ぶ");
+            check(dated && v.box.SelectionLength == v.box.TextLength, "日時を入れる・すべて選ぶ");
+            for (int i = 0; i < 45; i++) Pick(view, "大きく");
+            float largest = v.box.Font.Size;
+            for (int i = 0; i < 45; i++) Pick(view, "小さく");
+            Pick(view, "右端で折り返す"); Pick(view, "暗い画面");
+            check(largest == 48f && v.box.Font.Size == 7f && v.box.WordWrap && v.box.BackColor == Color.FromArgb(32, 30, 28),
+                  "大きさは 7〜48 pt・折り返し・暗い画面");
+            // The cat is one character made of two UTF-16 units; line breaks are not counted.
+            v.box.Text = "😺a\r\nb"; v.box.Select(5, 1); v.Status();
+            check(v.posL.Text == "2 行、1 桁（1 字を選択）" && v.countL.Text == "3 字・2 行", "ステータスバーの行・桁・字数・行数");
+            v.Close();
 
             // --- 大きいログ
             string big = Path.Combine(tmp, "big.log");
