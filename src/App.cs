@@ -550,20 +550,24 @@ namespace RenviTo
             if (re == null) return false;
             string t = box.Text;
             Match m = null;
-            if (down)
+            try
             {
-                // Search from the end of the selection so repeated F3 moves forward. With no match
-                // past that point, it wraps to the start.
-                m = re.Match(t, Math.Min(t.Length, box.SelectionStart + box.SelectionLength));
-                if (!m.Success) { m = re.Match(t, 0); if (m.Success) posL.Text = "最後まで来たので、上から"; }
+                if (down)
+                {
+                    // Search from the end of the selection so repeated F3 moves forward. With no
+                    // match past that point, it wraps to the start.
+                    m = re.Match(t, Math.Min(t.Length, box.SelectionStart + box.SelectionLength));
+                    if (!m.Success) { m = re.Match(t, 0); if (m.Success) posL.Text = "最後まで来たので、上から"; }
+                }
+                else
+                {
+                    var all = re.Matches(t).Cast<Match>().ToList();
+                    // Previous means the last match that starts before the caret. If there is none,
+                    // it wraps to the last match in the text.
+                    m = all.LastOrDefault(x => x.Index < box.SelectionStart) ?? all.LastOrDefault();
+                }
             }
-            else
-            {
-                var all = re.Matches(t).Cast<Match>().ToList();
-                // Previous means the last match that starts before the caret. If there is none, it
-                // wraps to the last match in the text.
-                m = all.LastOrDefault(x => x.Index < box.SelectionStart) ?? all.LastOrDefault();
-            }
+            catch (RegexMatchTimeoutException) { findMsg.Text = "⚠ 時間がかかりすぎます"; return false; }
             if (m == null || !m.Success) { findMsg.Text = "見つかりません"; return false; }
             box.Select(m.Index, m.Length);
             box.ScrollToCaret();
@@ -577,7 +581,9 @@ namespace RenviTo
             if (re == null) return;
             if (box.SelectionLength > 0)
             {
-                var m = re.Match(box.SelectedText);
+                Match m;
+                try { m = re.Match(box.SelectedText); }
+                catch (RegexMatchTimeoutException) { findMsg.Text = "⚠ 時間がかかりすぎます"; return; }
                 // Replaces only when the whole selection is itself one match, so a random
                 // selection is never overwritten. Result expands groups such as $1.
                 if (m.Success && m.Length == box.SelectionLength) box.SelectedText = m.Result(repBox.Text);
@@ -595,7 +601,9 @@ namespace RenviTo
             Snap();
             // The evaluator counts matches. With n at 0, the text and the undo history stay as
             // they were.
-            string t = re.Replace(box.Text, m => { n++; return m.Result(repBox.Text); });
+            string t;
+            try { t = re.Replace(box.Text, m => { n++; return m.Result(repBox.Text); }); }
+            catch (RegexMatchTimeoutException) { findMsg.Text = "⚠ 時間がかかりすぎます"; return 0; }
             if (n == 0) { findMsg.Text = "見つかりません"; return 0; }
             undo.Add(lastSnap);
             loading = true; box.Text = t; loading = false;
