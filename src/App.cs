@@ -247,6 +247,8 @@ namespace RenviTo
             // applied on save.
             SetText(Logic.ToCrlf(t));
             Dirty = false;
+            // A reload or reopen drops the edits, so the draft that held them is retired first.
+            DeleteDraft();
             draftFile = Logic.DraftName(path, DateTime.Now);
             // Files over 30 MB open read-only with wrap off. Undo, Redo and ReplaceAll all return
             // early on a read-only box.
