@@ -210,7 +210,7 @@ namespace RenviTo
             if (k.CodePage == 65001 || k.CodePage == 1200 || k.CodePage == 1201) return miss;
             var e = k.Enc(true);
             // 書けない文字を、同じものは1つにして 10 個まで返す
-            foreach (string g in StringInfo(text))
+            foreach (string g in TextElements(text))
             {
                 // Line breaks are skipped because they encode in every supported code page.
                 if (g == "\r" || g == "\n") continue;
@@ -227,9 +227,9 @@ namespace RenviTo
         }
 
         /// <summary>「文字」ごとに切る（絵文字は1文字として数える）。</summary>
-        private static IEnumerable<string> StringInfo(string s)
+        private static IEnumerable<string> TextElements(string s)
         {
-            var te = System.Globalization.StringInfo.GetTextElementEnumerator(s);
+            var te = StringInfo.GetTextElementEnumerator(s);
             while (te.MoveNext()) yield return (string)te.Current;
         }
 
