@@ -88,9 +88,9 @@ namespace RenviTo
             if (ascii) return new Kind();
             // Text that decodes as strict UTF-8 is taken as UTF-8 before Shift_JIS or EUC-JP are
             // tried. Pure ASCII has already returned as UTF-8 above.
-            if (Can(65001, b, 0)) return new Kind();
+            if (CanDecode(65001, b, 0)) return new Kind();
 
-            bool sjis = Can(932, b, 0), euc = Can(51932, b, 0);
+            bool sjis = CanDecode(932, b, 0), euc = CanDecode(51932, b, 0);
             // When both Japanese decodings succeed, each decoded text is scored and the higher
             // score wins. A tie goes to Shift_JIS.
             if (sjis && euc)
@@ -108,7 +108,7 @@ namespace RenviTo
         /// <summary>
         /// This returns false on any exception, so any decode error counts as not this code page.
         /// </summary>
-        private static bool Can(int cp, byte[] b, int start)
+        private static bool CanDecode(int cp, byte[] b, int start)
         {
             try
             {
