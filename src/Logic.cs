@@ -310,8 +310,7 @@ namespace RenviTo
             // This is a 32-bit FNV-1a hash over the lowercased path, so paths that differ only in
             // case share one draft.
             uint h = 2166136261;
-            string lower = path.ToLowerInvariant();
-            foreach (char ch in lower) { h ^= ch; h = h * 16777619; }
+            foreach (char ch in path.ToLowerInvariant()) { h ^= ch; h = h * 16777619; }
             return "f_" + h.ToString("x8") + ".txt";
         }
 
