@@ -226,10 +226,9 @@ namespace RenviTo
         public bool Open(string path, Kind force = null)
         {
             byte[] b;
-            FileInfo fi;
             try
             {
-                fi = new FileInfo(path);
+                var fi = new FileInfo(path);
                 // >> 20 gives whole MB rounded down: 150,000,000 bytes shows as 143.
                 if (fi.Length > 100L * 1048576) { Msg("100 MB より大きいファイルは開けません（" + (fi.Length >> 20) + " MB）"); return false; }
                 b = File.ReadAllBytes(path);
@@ -297,13 +296,10 @@ namespace RenviTo
                 // Yes switches to a default Kind, which the prompt presents as UTF-8.
                 if (r == DialogResult.Yes) kind = new Kind();
             }
-            byte[] data;
-            string tmp;
             try
             {
-                data = Logic.Encode(box.Text, kind, nl);
-                tmp = path + ".solsavik-tmp";
-                File.WriteAllBytes(tmp, data);
+                string tmp = path + ".solsavik-tmp";
+                File.WriteAllBytes(tmp, Logic.Encode(box.Text, kind, nl));
                 // Write to a temp file, then swap it in, so a failed write leaves the old file
                 // whole. File.Replace needs the target to exist, which is why a new file is moved
                 // instead.
