@@ -95,8 +95,8 @@ namespace RenviTo
             // score wins. A tie goes to Shift_JIS.
             if (sjis && euc)
             {
-                string hs = Encoding.GetEncoding(932).GetString(b), he = Encoding.GetEncoding(51932).GetString(b);
-                return JpScore(he) > JpScore(hs) ? Kind.Of("EUC-JP") : Kind.Of("Shift_JIS");
+                string asSjis = Encoding.GetEncoding(932).GetString(b), asEuc = Encoding.GetEncoding(51932).GetString(b);
+                return JpScore(asEuc) > JpScore(asSjis) ? Kind.Of("EUC-JP") : Kind.Of("Shift_JIS");
             }
             if (sjis) return Kind.Of("Shift_JIS");
             if (euc) return Kind.Of("EUC-JP");
